@@ -29,8 +29,9 @@ Game.instance.Shutdown();
 
 World.Load(playerId, "Astrid");
 player = World.Spawn(Vector3.zero);
-while (Object.FindObjectsByType<Sleeper>(FindObjectsSortMode.None).Length == 0) Frames.Run(Frames.Step);
-foreach (var body in Object.FindObjectsByType<Sleeper>(FindObjectsSortMode.None))
+Sleeper[] bodies;
+while ((bodies = Object.FindObjectsByType<Sleeper>(FindObjectsSortMode.None)).Length == 0) Frames.Run(Frames.Step);
+foreach (var body in bodies)
     Console.WriteLine("Hover: " + body.GetHoverText().Replace("\n", " | "));
 Frames.Run(5f);
 var left = new List<ZDO>();

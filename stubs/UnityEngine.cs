@@ -278,7 +278,7 @@ namespace UnityEngine
                 float along = toCenter.x * d.x + toCenter.y * d.y + toCenter.z * d.z;
                 float off = (toCenter - d * along).magnitude;
                 if (off > s.radius) continue;
-                float half = (float)Math.Sqrt(s.radius * s.radius - off * off);
+                float half = Mathf.Sqrt(s.radius * s.radius - off * off);
                 if (along - half <= maxDistance && along + half >= 0f) hits.Add(new RaycastHit { collider = s });
             }
             return hits.ToArray();
