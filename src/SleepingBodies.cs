@@ -62,7 +62,7 @@ namespace SleepingBodies
     [HarmonyPatch(typeof(ZNetScene), "Awake")]
     public static class PrefabPatch
     {
-        static readonly AccessTools.FieldRef<ZNetScene, System.Collections.Generic.Dictionary<int, GameObject>> Named =
+        static readonly AccessTools.FieldRef<ZNetScene, System.Collections.Generic.Dictionary<int, GameObject>> NamedPrefabs =
             AccessTools.FieldRefAccess<ZNetScene, System.Collections.Generic.Dictionary<int, GameObject>>("m_namedPrefabs");
 
         static GameObject _holder;
@@ -83,7 +83,7 @@ namespace SleepingBodies
                 if (_prefab == null) return;
                 // Registered under the hash of its name, so that ZNetScene.GetPrefab(PrefabName)
                 // and networked spawns of the body can resolve it.
-                Named(__instance)[SleepingBodiesPlugin.PrefabName.GetStableHashCode()] = _prefab;
+                NamedPrefabs(__instance)[SleepingBodiesPlugin.PrefabName.GetStableHashCode()] = _prefab;
                 if (!__instance.m_prefabs.Contains(_prefab)) __instance.m_prefabs.Add(_prefab);
             }
             catch (Exception e)
@@ -518,10 +518,10 @@ namespace SleepingBodies
             {
                 if (ZNet.instance == null || !ZNet.instance.IsServer() || ZDOMan.instance == null) return;
                 var all = new System.Collections.Generic.List<ZDO>();
-                int c = 0;
+                int index = 0;
                 // The iterative call fills the list in batches and returns true when it is done.
                 // The loop stops after at most 100001 passes, even if it is not done.
-                for (int i = 0; i <= 100000 && !ZDOMan.instance.GetAllZDOsWithPrefabIterative(SleepingBodiesPlugin.PrefabName, all, ref c); i++) { }
+                for (int i = 0; i <= 100000 && !ZDOMan.instance.GetAllZDOsWithPrefabIterative(SleepingBodiesPlugin.PrefabName, all, ref index); i++) { }
 
                 ZDO best = null;
                 long bestTime = long.MinValue;
@@ -585,8 +585,8 @@ namespace SleepingBodies
                 var me = Player.m_localPlayer;
                 if (me == null || me.IsDead()) yield break;
                 if (me.IsTeleporting()) continue;
-                float ddx = me.transform.position.x - pos.x, ddz = me.transform.position.z - pos.z;
-                if (ddx * ddx + ddz * ddz < 12f * 12f) yield break;
+                float dx = me.transform.position.x - pos.x, dz = me.transform.position.z - pos.z;
+                if (dx * dx + dz * dz < 12f * 12f) yield break;
                 if (me.TeleportTo(pos + Vector3.up * 1f, me.transform.rotation, true)) yield break;
             }
         }
