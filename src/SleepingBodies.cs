@@ -396,8 +396,8 @@ namespace SleepingBodies
     {
         static bool _looked;
         static Type _controller;
-        static System.Reflection.MethodInfo _add;
-        static System.Reflection.MethodInfo _remove;
+        static MethodInfo _add;
+        static MethodInfo _remove;
 
         static bool Ready()
         {
@@ -419,7 +419,7 @@ namespace SleepingBodies
 
         // Look in the player's parents, then at the ground he last stood on,
         // then straight down below his feet.
-        static UnityEngine.Component Find(Player me)
+        static Component Find(Player me)
         {
             var found = me.GetComponentInParent(_controller);
             if (found != null) return found;
