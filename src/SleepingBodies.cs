@@ -102,10 +102,8 @@ namespace SleepingBodies
             }
 
             // Inactive holder, clone is instantiated under it, so Awake does not
-            // run while we are strippping the player's scripts off the copy.
+            // run while we are stripping the player's scripts off the copy.
             _holder = new GameObject("ObdeniaSleepingBodyHolder");
-            // The holder must be inactive before the clone is made under it. Otherwise the copied
-            // player scripts would Awake and act on the copy.
             _holder.SetActive(false);
             UnityEngine.Object.DontDestroyOnLoad(_holder);
 
@@ -594,8 +592,6 @@ namespace SleepingBodies
         // Stop waiting to reach the body two minutes after the server answered.
         public static void Expire()
         {
-            // Pending stays true for at most 120 s after the server's answer, whether or not the
-            // body was reached.
             if (Pending && Time.time - _pendingSince > 120f)
                 Pending = false;
         }
