@@ -274,7 +274,7 @@ public class ZRoutedRpc
 
 public static class World
 {
-    static GameObject s_assets;
+    static GameObject s_assets, s_player;
 
     // A new Player prefab, kept under an inactive holder as an asset outside the scene.
     public static GameObject PlayerPrefab()
@@ -299,14 +299,14 @@ public static class World
         return player;
     }
 
-    // Loads a world with these prefabs (a new Player prefab when none are given) for this player.
+    // Loads a world with these prefabs (the one Player prefab when none are given) for this player.
     public static void Load(long playerId, string playerName, params GameObject[] prefabs)
     {
         ZDOMan.instance ??= new ZDOMan();
         var main = new GameObject("_GameMain");
         main.SetActive(false);
         main.AddComponent<ZNet>();
-        main.AddComponent<ZNetScene>().m_prefabs.AddRange(prefabs.Length > 0 ? prefabs : new[] { PlayerPrefab() });
+        main.AddComponent<ZNetScene>().m_prefabs.AddRange(prefabs.Length > 0 ? prefabs : new[] { s_player ??= PlayerPrefab() });
         main.AddComponent<Game>().m_playerProfile = new PlayerProfile { m_playerID = playerId, m_playerName = playerName };
         main.SetActive(true);
         Frames.Run(Frames.Step);
